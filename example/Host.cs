@@ -118,7 +118,7 @@ public static class Host
         for (int i = 0; i < frames; i++) Engine.Step(FrameTime);
     }
 
-    private static Transform Find(string name)
+    public static Transform Find(string name)
     {
         var overlay = Overlay();
         return overlay ? overlay.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name) : null;

@@ -77,7 +77,7 @@ public class PluginTests : IDisposable
 
     private static byte[] BigEndian(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
-    private static T Find<T>(string name) => Host.Overlay().GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject.GetComponent<T>();
+    private static T Find<T>(string name) => Host.Find(name).gameObject.GetComponent<T>();
 
     private void Open(bool continueButton = true)
     {
