@@ -241,8 +241,8 @@ namespace ValheimNotice
                 new Vector2(0f, imageOffsetY));
 
             // Botão de confirmar, clonado do Continue do menu do jogo,
-            // posicionado logo abaixo da imagem.
-            float buttonY = imageOffsetY - h / 2f - 40f;
+            // posicionado abaixo da imagem e da linha do toggle, sem sobrepor a linha.
+            float buttonY = imageOffsetY - h / 2f - 72f;
             var buttonPos = new Vector2(0f, buttonY);
             if (!CreateVanillaButton(_root.transform, buttonPos))
                 CreateCustomButton(_root.transform, buttonPos);

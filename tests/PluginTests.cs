@@ -119,7 +119,10 @@ public class PluginTests : IDisposable
         Assert.Equal(774f, image.sizeDelta.y, 0.01f);
         Assert.Equal(45f, image.anchoredPosition.y);
         Assert.Equal(3840, image.gameObject.GetComponent<RawImage>().texture.width);
-        Assert.Equal(-382f, Find<RectTransform>("Button").anchoredPosition.y, 0.01f);
+        Assert.Equal(-414f, Find<RectTransform>("Button").anchoredPosition.y, 0.01f);
+        // The box row (30 high) ends above the button (56 high), so with a narrow image it does
+        // not cover the button's left part.
+        Assert.True(Find<RectTransform>("DontShowAgain").anchoredPosition.y - 15f > -414f + 28f);
         Assert.Equal(-688f + 150f, Find<RectTransform>("DontShowAgain").anchoredPosition.x, 0.01f);
     }
 
