@@ -439,7 +439,7 @@ namespace ValheimNotice
 
             var box = CreateChild("DontShowAgain", parent);
             Center(box.GetComponent<RectTransform>(),
-                new Vector2(ToggleBoxW, ToggleBoxH), new Vector2(leftEdgeX + 150f, y));
+                new Vector2(ToggleBoxW, ToggleBoxH), new Vector2(leftEdgeX + ToggleBoxW / 2f, y));
             var boxImg = box.AddComponent<Image>();
             // The image is fully transparent but still takes raycasts, so the whole row, label
             // included, works as one click target.
