@@ -41,7 +41,7 @@ namespace ValheimNotice
 
         public static bool IsOpen => _root != null;
 
-        public static System.Collections.IEnumerator PreloadTexture()
+        public static IEnumerator PreloadTexture()
         {
             // This guard stops a second load when both Awake and WaitAndShow ask for the image.
             if (_texture != null || _loading) yield break;
@@ -312,7 +312,7 @@ namespace ValheimNotice
                 button.interactable = true;
 
                 // Texto: "ENTENDI".
-                var tmp = clone.GetComponentInChildren<TMPro.TMP_Text>(true);
+                var tmp = clone.GetComponentInChildren<TMP_Text>(true);
                 if (tmp != null)
                     tmp.text = "ENTENDI";
                 else
@@ -412,13 +412,13 @@ namespace ValheimNotice
         // Usa o TMP_FontAsset do Continue do menu e o ButtonSfx do vanilla pra clicar.
         private static void CreateDontShowToggle(Transform parent, float leftEdgeX, float y)
         {
-            TMPro.TMP_FontAsset tmpFont = null;
+            TMP_FontAsset tmpFont = null;
             try
             {
                 if (Menu.instance != null)
                 {
                     var menuContinue = AccessTools.Field(typeof(Menu), "m_continueButton")?.GetValue(Menu.instance) as Button;
-                    var menuText = menuContinue != null ? menuContinue.GetComponentInChildren<TMPro.TMP_Text>(true) : null;
+                    var menuText = menuContinue != null ? menuContinue.GetComponentInChildren<TMP_Text>(true) : null;
                     if (menuText != null) tmpFont = menuText.font;
 
                     // The sound is looked up again on every build. If no ButtonSfx is found, the
@@ -516,7 +516,7 @@ namespace ValheimNotice
             btn.onClick.AddListener(ToggleDontShow);
 
             var hover = box.AddComponent<WelcomeLinkHover>();
-            hover.Label = tmp != null ? (Graphic)tmp : legacy;
+            hover.Label = tmp != null ? tmp : legacy;
             hover.Box = checkboxImg;
         }
 
