@@ -515,7 +515,7 @@ namespace ValheimNotice
             btn.transition = Selectable.Transition.None;
             btn.onClick.AddListener(ToggleDontShow);
 
-            var hover = box.AddComponent<WelcomeLinkHover>();
+            var hover = box.AddComponent<WelcomeToggleHover>();
             hover.Label = tmp != null ? tmp : legacy;
             hover.Box = checkboxImg;
         }
@@ -631,7 +631,7 @@ namespace ValheimNotice
     }
 
     // Hover do toggle "Não mostrar novamente": clareia o texto e a borda do checkbox.
-    internal class WelcomeLinkHover : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+    internal class WelcomeToggleHover : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         public Graphic Label;
         public Graphic Box;
